@@ -36,14 +36,14 @@ internal static class AudioAnalysisTime
 {
     const double Max = 365d * 24 * 3600;
 
-    internal static string Format(double seconds, bool milliseconds = false)
+    internal static string Format(double seconds, bool preferFractional = false)
     {
         // Input is clamped to 0 up to 365 days, so hours can exceed two digits but never go
         // negative.
         var total = (long)Math.Round(Math.Clamp(seconds, 0, Max) * 1000);
         // 3725.5 s gives 3,725,500 ms and formats as 01:02:06 (the half second rounds up).
         var value = $"{total / 3_600_000:00}:{total / 60_000 % 60:00}:{total / 1000 % 60:00}";
-        return milliseconds ? $"{value},{total % 1000:000}" : value;
+        return preferFractional ? $"{value},{total % 1000:000}" : value;
     }
 
     /// <summary>Razume časovne zapise sekunde[.ms], mm:ss[.ms] in uu:mm:ss[.ms].</summary>

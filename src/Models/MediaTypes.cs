@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace FpsAudioDemux.Models;
 
-public sealed class AudioTrack
+public sealed record AudioTrack
 {
     public int Index { get; init; }
     public int Order { get; init; }
@@ -15,6 +15,10 @@ public sealed class AudioTrack
     public int SampleRate { get; init; } = 48000;
     public long? Bitrate { get; init; }
     public double? DurationSeconds { get; init; }
+    /// <summary>
+    /// Frame (packet) count of the stream when the container states it.
+    /// </summary>
+    public long? Length { get; init; }
     public bool IsDts => Codec.Equals("dts", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>

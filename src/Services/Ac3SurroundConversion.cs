@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using FpsAudioDemux.Models;
+using TaskStatus = FpsAudioDemux.Models.TaskStatus;
 
 namespace FpsAudioDemux.Services;
 

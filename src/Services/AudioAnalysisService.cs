@@ -158,7 +158,7 @@ static class AudioAnalysisService
         }
     }
 
-    internal static string SampleGraph(int streamIndex, (long Start, long? End) bounds)
+    internal static string SampleGraph(int streamIndex, (long Start, long? End) bounds = default)
     {
         var graph = $"[0:{streamIndex}]aformat=sample_fmts=flt,";
         // The second atrim counts end_sample from the start of the first trim's output, so it

@@ -155,7 +155,7 @@ internal static class AudioInspector
                         var low = expected[ch] is "LFE" or "LFE2";
                         AddFinding(ch, jumpStart, end, "Skok ravni",
                             low ? "Vztrajna sprememba RMS. V LFE je lahko običajen nizkofrekvenčni učinek." : "Začetnemu skoku RMS je sledila vztrajna sprememba.",
-                            "Za poslušanje", low ? FindingSeverity.Low : FindingSeverity.Medium,
+                            "Za poslušanje", low ? FindingSeverity.Low : FindingSeverity.Review,
                             $"Ob potrditvi: sprememba RMS {Math.Abs(db - state.JumpBase):F1} dB, začetni prag > 13 dB, vztrajni prag ≥ 10 dB, trajanje {(end - jumpStart) * 1000d:F0} ms.");
                         state.JumpStart = null;
                     }

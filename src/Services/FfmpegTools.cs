@@ -1,4 +1,5 @@
 using FpsAudioDemux.Models;
+using TaskStatus = FpsAudioDemux.Models.TaskStatus;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -243,7 +244,7 @@ public sealed class FfmpegTools
         return Convert.ToHexString(await SHA256.HashDataAsync(stream));
     }
 
-    public async Task<(string? ffmpeg, string? ffprobe)> LocalVersionsAsync(CancellationToken token = default)
+    public async Task<(string? Ffmpeg, string? Ffprobe)> LocalVersionsAsync(CancellationToken token = default)
         => (await VersionAsync(Ffmpeg, "ffmpeg", token), await VersionAsync(Ffprobe, "ffprobe", token));
 
     public static bool SameBuild(string? local, string remote)

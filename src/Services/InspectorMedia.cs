@@ -55,7 +55,7 @@ internal static class InspectorMedia
     internal static async Task RunAsync(string ffmpeg, IEnumerable<string> arguments, CancellationToken token)
     {
         var result = await ProcessRunner.CaptureAsync(ffmpeg, arguments, token).ConfigureAwait(false);
-        if (result.ExitCode != 0) throw new InvalidDataException("FFmpeg ni dokončal opravila. " + result.Error.Trim());
+        if (result.Code != 0) throw new InvalidDataException("FFmpeg ni dokončal opravila. " + result.Error.Trim());
     }
 
     internal static List<string> Input(AudioSource source)
@@ -87,7 +87,7 @@ internal static class InspectorMedia
         if (new FileInfo(output).Length <= 80) throw new InvalidDataException("Odsek ne vsebuje zvoka.");
     }
 
-    internal static string PreviewGraph(AudioSource source, (long Start, long? End) range, int? channel)
+    internal static string PreviewGraph(AudioSource source, (long Start, long? End) range, int? channel = null)
     {
         var graph = AudioAnalysisService.SampleGraph(source.Track.Index, range);
         // A single channel becomes mono; otherwise output is forced to stereo unless already two

@@ -9,6 +9,10 @@ namespace FpsAudioDemux.Services;
 
 public static class MediaProbe
 {
+    /// <summary>
+    /// Per-user working folder under the user's Music folder.
+    /// </summary>
+    public static string DemuxifyMusicDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyMusic), "Demuxify");
     static string Text(JsonElement obj, string key) => obj.ValueKind==JsonValueKind.Object && obj.TryGetProperty(key,out var e) && e.ValueKind is not JsonValueKind.Undefined and not JsonValueKind.Null ? e.ToString() : "";
     static JsonElement PropertyOrEmpty(JsonElement obj, string key) => obj.ValueKind==JsonValueKind.Object && obj.TryGetProperty(key,out var value) ? value : default;
     /// <summary>
@@ -71,7 +75,7 @@ public static class MediaProbe
             var tags=PropertyOrEmpty(stream,"tags"); var bitrate=Long(Text(stream,"bit_rate"))??Long(Text(tags,"BPS"))??Long(Text(tags,"BPS-eng"));
             // Order is 1-based in the sequence of audio tracks, whereas Index is the stream index
             // across all stream types. Sample rate falls back to 48000 when absent.
-            tracks.Add(new(){ Index=Int(Text(stream,"index")), Order=tracks.Count+1, Language=string.IsNullOrWhiteSpace(Text(tags,"language"))?"nedoločen":Text(tags,"language"), Title=Title(tags)??standaloneTitle??"—", Codec=Text(stream,"codec_name"), Profile=Text(stream,"profile"), Channels=Int(Text(stream,"channels")), Layout=Text(stream,"channel_layout"), Bitrate=bitrate, SampleRate=Int(Text(stream,"sample_rate"),48000), DurationSeconds=Number(Text(stream,"duration"))??DurationFromTags(tags) });
+            tracks.Add(new(){ Index=Int(Text(stream,"index")), Order=tracks.Count+1, Language=string.IsNullOrWhiteSpace(Text(tags,"language"))?"nedoločen":Text(tags,"language"), Title=Title(tags)??standaloneTitle??"—", Codec=Text(stream,"codec_name"), Profile=Text(stream,"profile"), Channels=Int(Text(stream,"channels")), Layout=Text(stream,"channel_layout"), Bitrate=bitrate, SampleRate=Int(Text(stream,"sample_rate"),48000), DurationSeconds=Number(Text(stream,"duration"))??DurationFromTags(tags), Length=Long(Text(stream,"nb_frames"))??Long(Text(tags,"NUMBER_OF_FRAMES"))??Long(Text(tags,"NUMBER_OF_FRAMES-eng")) });
         }
         if(tracks.Count==0) throw new InvalidOperationException("V datoteki ni prepoznane zvočne sledi.");
         // With a single track, the container duration stands in for a missing stream duration;
@@ -147,7 +151,7 @@ public static class MediaProbe
         return match.Groups[1].Value.ToUpperInvariant();
     }
 
-    public static async Task<(double? Fps,double? Seconds)> VideoInfoAsync(string ffprobe,string file,CancellationToken token=default)
+    public static async Task<(double? Fps,double? Duration)> VideoInfoAsync(string ffprobe,string file,CancellationToken token=default)
     {
         var (code,outp,err)=await ProcessRunner.CaptureAsync(ffprobe,["-v","error","-select_streams","v:0","-show_entries","stream=avg_frame_rate,r_frame_rate:format=duration","-of","json","-i",file],token);
         if(code!=0) throw new InvalidOperationException("FFprobe: "+err.Trim());

@@ -71,7 +71,7 @@ internal static class SpectrogramService
         }
     }
 
-    internal static async Task<string[]> ChannelsAsync( string ffmpeg, AudioTrack track, CancellationToken token )
+    internal static async Task<string[]> ChannelsAsync( string ffmpeg, AudioTrack track, CancellationToken token = default )
     {
         var layouts = await AudioAnalysisService.ReadLayoutsAsync( ffmpeg, token ).ConfigureAwait( false );
         return Resolve( track, layouts );

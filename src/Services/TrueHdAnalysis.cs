@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using FpsAudioDemux.Models;
+using TaskStatus = FpsAudioDemux.Models.TaskStatus;
 
 namespace FpsAudioDemux.Services;
 
@@ -61,12 +62,16 @@ internal static class TrueHdAnalysis {
                 // failures. The lenient `--fail-on-none` run supplies the JSON diagnostics shown
                 // to the user and decides compliance. A WARN or ERROR log line from truehdd,
                 // truehd or oamd also counts as a failure even when the exit code is 0.
-                return new TrueHdAnalysisResult(Describe(track, info, verification, detailed: true, usedMetadata), technical.ToString().Trim(), HasExtractionFailures: metadata.Code != 0 || HasWarnings(metadata.StdErr) || HasWarnings(metadata.StdOut), HasComplianceFailures: validation.Code != 0 || HasWarnings(validation.StdErr) || HasWarnings(validation.StdOut), HasMetadataFailures: usedMetadata != true);
+                bool extractionFailed = metadata.Code != 0 || HasWarnings(metadata.StdErr) || HasWarnings(metadata.StdOut);
+                bool complianceFailed = validation.Code != 0 || HasWarnings(validation.StdErr) || HasWarnings(validation.StdOut);
+                var result = new TrueHdAnalysisResult("", !complianceFailed, extractionFailed || verification.Warnings is > 0, Technical: technical.ToString().Trim(), MetadataConfirmed: usedMetadata, Units: verification.Units, Errors: verification.Errors, Warnings: verification.Warnings, DurationSeconds: verification.Duration ?? track.DurationSeconds);
+                if (!extractionFailed && !complianceFailed && usedMetadata) result = result with { Verdict = "USPEŠNO" };
+                return result with { Summary = result.Verdict + "\n\n" + Describe(track, info, verification, detailed: true, usedMetadata) };
             } else {
                 // The quick path never runs decode, so extraction is never flagged here.
                 // Compliance only reflects whether `info` exited non-zero, and metadata stays
                 // unknown.
-                return new TrueHdAnalysisResult(Describe(track, info, new Verification(Duration: track.DurationSeconds, SampleRate: track.SampleRate), detailed: false, null), technical.ToString().Trim(), HasExtractionFailures: false, HasComplianceFailures: probe.Code != 0, HasMetadataFailures: null);
+                return new TrueHdAnalysisResult(Describe(track, info, new Verification(Duration: track.DurationSeconds, SampleRate: track.SampleRate), detailed: false, null), probe.Code == 0, false, Technical: technical.ToString().Trim(), Detailed: false, DurationSeconds: track.DurationSeconds);
             }
         } finally {
             // The per-run folder is removed even on failure or cancellation. The shared truehd

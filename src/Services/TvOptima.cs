@@ -60,7 +60,7 @@ internal static class TvOptima
         token.ThrowIfCancellationRequested();
         // Only whole-track analysis goes through the cache; segment and quick scopes are always
         // measured afresh.
-        return scope.Mode == AudioAnalysisMode.Whole && cache != null
+        return scope.Mode == AudioAnalysisMode.Full && cache != null
             ? cache.GetAsync(ffmpeg, source, options, progress, MeasureTrackAsync, token)
             : MeasureTrackAsync();
 
@@ -97,7 +97,7 @@ internal static class TvOptima
         if (!Path.GetExtension(output).Equals(".ac3", StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("TV OPTIMA izvozi datoteko s končnico .ac3.");
         string temporary = InspectorMedia.OutputTemp(output, [source.Path]);
-        using FileStream? sourceLock = cache != null && scope.Mode == AudioAnalysisMode.Whole ? File.OpenRead(source.Path) : null;
+        using FileStream? sourceLock = cache != null && scope.Mode == AudioAnalysisMode.Full ? File.OpenRead(source.Path) : null;
         try
         {
             var analysis = await AnalyzeAsync(ffmpeg, source, scope, options, progress, token, cache).ConfigureAwait(false);
@@ -182,8 +182,8 @@ internal static class TvOptima
                 }
                 double? actual = double.IsFinite(peak) ? peak : null, sample = actual == null ? null : final.Loudness.IntegratedLufs,
                     range = actual == null ? null : final.Loudness.RangeLu;
-                if (final.Notices?.Any(n => n.Level != AudioAnalysisNoticeLevel.Information) == true)
-                    messages.AddRange(final.Notices.Where(n => n.Level != AudioAnalysisNoticeLevel.Information).Select(n => n.Message).Distinct());
+                if (final.Notices?.Any(n => n.Level != AudioNoticeLevel.Information) == true)
+                    messages.AddRange(final.Notices.Where(n => n.Level != AudioNoticeLevel.Information).Select(n => n.Message).Distinct());
                 var targetExplanation = ExplainTarget(options, sample, gain, peakLimited);
                 string summary = FormatResult(source, output, options, analysis, sample, actual, range, clips, gain, attempt,
                     method, messages, final.DurationSeconds, targetExplanation.Explanation);

@@ -16,10 +16,10 @@ internal static class WaveDetail
         var range = new AudioAnalysisScope(AudioAnalysisMode.Segment, start, end).Bounds(rate);
         // Each envelope block covers 16,384 frames; a 40,000-frame range needs three blocks, and
         // an empty range still gets one.
-        var blocks = Math.Max(1, (int)Math.Ceiling((range.end!.Value - range.start) / 16_384d));
+        var blocks = Math.Max(1, (int)Math.Ceiling((range.End!.Value - range.Start) / 16_384d));
         var envelope = new WaveEnvelope(channels, 16_384, blocks);
         var arguments = InspectorMedia.Input(source);
-        arguments.AddRange(new[] { "-filter_complex", AudioAnalysisService.SampleGraph(source.Track.Index, range) + "[out]", "-map", "[out]", "-t", InspectorMedia.Number((range.end.Value - range.start) / (double)rate), "-c:a", "pcm_f32le", "-f", "f32le", "pipe:1" });
+        arguments.AddRange(new[] { "-filter_complex", AudioAnalysisService.SampleGraph(source.Track.Index, range) + "[out]", "-map", "[out]", "-t", InspectorMedia.Number((range.End.Value - range.Start) / (double)rate), "-c:a", "pcm_f32le", "-f", "f32le", "pipe:1" });
 
         using var process = ProcessRunner.NewProcess(ffmpeg, arguments);
         token.ThrowIfCancellationRequested();
@@ -49,7 +49,7 @@ internal static class WaveDetail
                 var message = await errors.ConfigureAwait(false);
                 throw new InvalidDataException("Podrobne valovne oblike ni bilo mogoče prebrati. " + message);
             }
-            return new WavePreview(envelope, labels, rate, range.start / (double)rate, amplitude);
+            return new WavePreview(envelope, labels, rate, range.Start / (double)rate, amplitude);
         }
         finally
         {

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace FpsAudioDemux;
+
+public partial class App : Application
+{
+}
