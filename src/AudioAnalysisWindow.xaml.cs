@@ -574,6 +574,46 @@ public partial class AudioAnalysisWindow
         if (_closeRequested) Close();
     }
 
+    /// <summary>
+    /// Enables each control for the current state: an operation running, a file and track loaded,
+    /// a result, a spectrogram, a selection, a TrueHD track and the tools present.
+    /// </summary>
+    private void UpdateControls()
+    {
+        var ready = _operation is null;
+        var loaded = ready && _input is not null && Track is not null && ToolsPresent;
+        PickButton.IsEnabled = ClearCacheButton.IsEnabled = AnalysisOptions.IsEnabled = ready;
+        UseLoadedButton.IsEnabled = ready && _getLoaded().File is not null;
+        TrackBox.IsEnabled = ready && _probe is not null;
+        RunButton.IsEnabled = RefreshButton.IsEnabled = SpectrumButton.IsEnabled = loaded;
+        CancelButton.IsEnabled = _operation is { IsCancellationRequested: false };
+        SaveButton.IsEnabled = ready && (_result is not null || _trueHd is not null);
+        WaveTools.IsEnabled = _result is not null;
+        WavePlaybackTools.IsEnabled = MeasurementListen.IsEnabled = FindingActions.IsEnabled = ready && _input is not null;
+        SpectrumMarkers.IsEnabled = SpectrumScroll.IsEnabled = ready && _spectrum is not null;
+        SpectrumPlayButton.IsEnabled = ready && _plot.SelectedRange is not null;
+        TrueHdQuickButton.IsEnabled = TrueHdButton.IsEnabled = loaded && TrueHdAnalysis.Supports(Track) && File.Exists(TrueHdAnalysis.ToolPath);
+        UpdateCorrectionControls(ready);
+    }
+
+    /// <summary>
+    /// Follows the waveform selection: fills the range inputs and hands the range to the
+    /// spectrogram and its playback.
+    /// </summary>
+    private void ShowSelection()
+    {
+        var range = _plot.SelectedRange;
+        if (range is var (start, end))
+        {
+            StartSeconds.Text = AudioAnalysisTime.Format(start, true);
+            EndSeconds.Text = AudioAnalysisTime.Format(end, true);
+        }
+        _spectrumPlot.SetSelection(range);
+        SpectrumPlaybackPanel.Visibility = range is null ? Visibility.Collapsed : Visibility.Visible;
+        ShowWaveInfo();
+        UpdateControls();
+    }
+
     private void Window_Closed(object? sender, EventArgs e)
     {
         _waveDetailWork?.Cancel();

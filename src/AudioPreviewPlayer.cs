@@ -298,12 +298,12 @@ internal sealed class AudioPreviewPlayer
   };
 
   internal static PreviewRequest Original(string ffmpeg, AudioSource source,
-    double start, double end, ComboBox picker, string kind = "izvirnik") =>
-    Original(ffmpeg, source, start, end, Channel(picker), kind + " · " + ChannelName(picker));
+    double start, double end, ComboBox picker, string label = "izvirnik") =>
+    Original(ffmpeg, source, start, end, Channel(picker), label + " · " + ChannelName(picker));
 
   internal static PreviewRequest Original(string ffmpeg, AudioSource source, double start,
-    double end, int? channel, string description) =>
-    new(start, end, description, (renderStart, renderEnd, path, cancellation) =>
+    double end, int? channel, string label) =>
+    new(start, end, label, (renderStart, renderEnd, path, cancellation) =>
       InspectorMedia.PreviewAsync(ffmpeg, source, renderStart, renderEnd, channel, path, cancellation),
       new PreviewPcm(ffmpeg, source, channel));
 }

@@ -340,6 +340,41 @@ public partial class TvOptimaWindow
         if (_closing) Close();
     }
 
+    /// <summary>
+    /// Enables the actions for the current state: work running, a source track, a valid target,
+    /// a prepared preview and a report.
+    /// </summary>
+    private void UpdateControls()
+    {
+        var idle = _work is null;
+        var ready = idle && Source is not null && File.Exists(_ffmpeg) && File.Exists(_ffprobe) && TryOptions(out _);
+        PickSource.IsEnabled = Tracks.IsEnabled = BitrateBox.IsEnabled = TargetText.IsEnabled = NormalizeBox.IsEnabled = CompressionBox.IsEnabled = idle;
+        UseLoadedSource.IsEnabled = idle && _loaded().Path is not null;
+        StartText.IsEnabled = EndText.IsEnabled = idle && Source is not null;
+        AnalyzeButton.IsEnabled = PreviewButton.IsEnabled = Prepare.IsEnabled = ready;
+        ListenA.IsEnabled = ListenB.IsEnabled = idle && _preview is not null;
+        MatchLevels.IsEnabled = _preview?.MatchedBefore is not null;
+        SaveReport.IsEnabled = idle && Source is not null && !string.IsNullOrWhiteSpace(Report.Text);
+        UpdateStopControls();
+    }
+
+    /// <summary>
+    /// Plays preview A (before) or B, the level-matched file when matching is on and it exists.
+    /// </summary>
+    private void Play(bool before)
+    {
+        if (_work is not null || _preview is not { } preview) return;
+        var matched = MatchLevels.IsChecked == true ? before ? preview.MatchedBefore : preview.MatchedAfter : null;
+        var file = matched is not null && File.Exists(matched) ? matched : before ? preview.Before : preview.After;
+        StopPlayback();
+        _playingBefore = before;
+        (before ? ListenA : ListenB).Tag = file;
+        Player.Source = new Uri(file);
+        Player.Play();
+        PlaybackText.Text = (before ? "Predvajam A · izvirnik" : "Predvajam B · obdelano") + (file == matched ? " · izenačena raven" : "");
+        UpdateStopControls();
+    }
+
     private void UpdateStopControls()
     {
         // Cancel stays disabled once cancellation has been requested, so it cannot be requested

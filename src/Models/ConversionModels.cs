@@ -21,6 +21,8 @@ public readonly record struct ConversionResult(double AttenuationDb, double? Tru
 public enum ProgressPhase
 {
     Other,
+    Idle,
+    Discovery,
     Processing,
     Verification,
     Completed
