@@ -198,12 +198,15 @@ internal static partial class Ac3SurroundConversion
 
     internal static double ParsePeak(string log)
     {
-        var matches = PeakSummary().Matches(log);
+        var values = PeakSummary().Matches(log).Select(match => match.Groups["value"].Value).ToList();
+        // FFmpeg 5.x also builds a complex filtergraph once before the run; that instance never
+        // receives audio and logs a −inf summary of its own, set aside when another summary exists.
+        if (values.Count > 1) values = values.Where(value => value != "-inf").DefaultIfEmpty("-inf").ToList();
         // Exactly one summary is required; zero or several means the log cannot be tied to one
         // measurement.
-        if (matches.Count == 1)
+        if (values.Count == 1)
         {
-            var value = matches[0].Groups["value"].Value;
+            var value = values[0];
             // Silence is reported as −inf and returned as negative infinity, which passes the
             // ceiling check.
             if (value == "-inf") return double.NegativeInfinity;

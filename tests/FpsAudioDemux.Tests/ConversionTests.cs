@@ -60,4 +60,37 @@ public sealed class ConversionTests : IDisposable
             await MediaProbe.CopiedPayloadHashAsync(Media.Ffmpeg, output, 0, CancellationToken.None));
         Assert.Equal(extension == ".ac3" ? "ac3" : "matroska,webm", (await MediaProbe.ReadAsync(Media.Ffprobe, output)).ContainerFormat);
     }
+
+    [Fact]
+    public async Task ConvertsLoud71ToAttenuated51SideUnderTruePeakCeiling()
+    {
+        var input = _media.Make("loud71.mka", "-f", "lavfi", "-i",
+            "aevalsrc='0.9*sin(2*PI*300*t)|0.9*sin(2*PI*350*t)|0.5*sin(2*PI*400*t)|0.5*sin(2*PI*60*t)|0.9*sin(2*PI*500*t)|0.9*sin(2*PI*550*t)|0.9*sin(2*PI*500*t)|0.9*sin(2*PI*550*t)':c=7.1:s=48000:d=3",
+            "-c:a", "flac");
+        var source = await _media.SourceAsync(input);
+        var output = _media.Path("surround.ac3");
+        var job = new ConversionJob(input, output, source.Track, false, new FpsChoice("Brez"), new ChannelChoice("5.1", 6, "5.1(side)"), 640);
+
+        var result = await AudioConversion.ProcessAsync(Media.Ffmpeg, Media.Ffprobe, job, Quiet, CancellationToken.None);
+
+        var converted = (await MediaProbe.ReadAsync(Media.Ffprobe, output)).Tracks.Single();
+        Assert.Equal(("ac3", 6, "5.1(side)"), (converted.Codec, converted.Channels, converted.Layout));
+        Assert.True(result.TruePeakDbtp <= -1, $"true peak {result.TruePeakDbtp}");
+        // Side plus 0.707 of back at 0.9 each reaches about +3.7 dBTP, so the whole track drops by more than 3 dB.
+        Assert.True(result.AttenuationDb > ConversionResult.LargeAttenuationDb && result.HasLargeAttenuation, $"attenuation {result.AttenuationDb}");
+        Assert.InRange(result.EncodePasses, 1, Ac3SurroundConversion.MaxEncodePasses);
+    }
+
+    [Fact]
+    public async Task ReadsVideoRateAndDurationAndToolVersion()
+    {
+        var video = _media.Make("video.mp4", "-f", "lavfi", "-i", "testsrc=size=64x48:rate=25:duration=2", "-c:v", "mpeg4");
+
+        var (fps, duration) = await MediaProbe.VideoInfoAsync(Media.Ffprobe, video);
+
+        Assert.Equal(25, fps!.Value, 3);
+        Assert.Equal(2, duration!.Value, 1);
+        Assert.Matches(@"^\d+\.\d+", await FfmpegTools.VersionAsync(Media.Ffmpeg, "ffmpeg"));
+        Assert.Null(await FfmpegTools.VersionAsync(_media.Path("missing.exe"), "ffmpeg"));
+    }
 }
