@@ -41,7 +41,7 @@ internal static class AudioAnalysisTime
         // Input is clamped to 0 up to 365 days, so hours can exceed two digits but never go
         // negative.
         var total = (long)Math.Round(Math.Clamp(seconds, 0, Max) * 1000);
-        // 3725.5 s gives 3,725,500 ms and formats as 01:02:06 (the half second rounds up).
+        // 3725.5 s gives 3,725,500 ms and formats as 01:02:05; whole seconds are cut, not rounded.
         var value = $"{total / 3_600_000:00}:{total / 60_000 % 60:00}:{total / 1000 % 60:00}";
         return preferFractional ? $"{value},{total % 1000:000}" : value;
     }

@@ -7,7 +7,7 @@ internal sealed class FfmpegAnalysisLog
 {
     private static readonly Regex PcmLine = new(@"Audio: pcm_f32le,\s*(\d+) Hz,\s*([^,]+),", RegexOptions.Compiled);
     private static readonly Regex LoudnessLine = new(@"\bt:\s*(\S+).*?\bM:\s*(\S+)\s+S:\s*(\S+)", RegexOptions.Compiled);
-    private static readonly Regex Address = new(@" @ [0-9a-fA-F]+", RegexOptions.Compiled);
+    private static readonly Regex Address = new(@" @ (?:0x)?[0-9a-fA-F]+", RegexOptions.Compiled);
     private int channels;
     private int sampleRate;
     private readonly Dictionary<string, AudioNotice> _notices = new(StringComparer.Ordinal);

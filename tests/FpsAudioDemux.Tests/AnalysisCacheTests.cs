@@ -31,7 +31,9 @@ public sealed class AnalysisCacheTests : IDisposable
         // Another scope and changed content each give another key.
         Assert.NotEqual(key, await AudioAnalysisCache.KeyAsync(input, Media.Ffmpeg, source.Track, new AudioAnalysisScope(AudioAnalysisMode.Quick), CancellationToken.None));
         await using (var file = File.OpenWrite(input)) { file.Seek(-1, SeekOrigin.End); file.WriteByte(1); }
-        Assert.NotEqual(key, await AudioAnalysisCache.KeyAsync(input, Media.Ffmpeg, source.Track, default, CancellationToken.None));
+        var changed = await AudioAnalysisCache.KeyAsync(input, Media.Ffmpeg, source.Track, default, CancellationToken.None);
+        Assert.NotEqual(key, changed);
+        Assert.Null(await cache.ReadAsync(changed, CancellationToken.None));
 
         await cache.ClearAsync(CancellationToken.None);
         Assert.Null(await cache.ReadAsync(key, CancellationToken.None));

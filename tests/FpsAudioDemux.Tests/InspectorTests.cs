@@ -31,7 +31,7 @@ public sealed class InspectorTests : IDisposable
         Assert.Equal(["FL", "FR"], scan.Channels);
         Assert.Equal((10.0, false), (scan.Seconds, scan.Limited));
         Assert.Collection(scan.Findings,
-            dropout => { Assert.Equal(("Kratka prekinitev", FindingSeverity.High), (dropout.Kind, dropout.Severity)); Assert.Equal(4, dropout.Start, 0.021); Assert.Equal(4.1, dropout.End, 0.021); Assert.Equal([0, 1], dropout.Related); },
+            dropout => { Assert.Equal(("Kratka prekinitev", FindingSeverity.High), (dropout.Kind, dropout.Severity)); Assert.Equal(4, dropout.Start, 0.021); Assert.Equal(4.1, dropout.End, 0.021); Assert.Equal([0, 1], dropout.Related!); },
             click => { Assert.Equal(("Sum poka", FindingSeverity.Review), (click.Kind, click.Severity)); Assert.Equal(6, click.Start, 0.021); },
             silence => { Assert.Equal(("Nenadna tišina", "FL, FR"), (silence.Kind, silence.ChannelLabel(scan.Channels))); Assert.Equal(8, silence.Start, 0.021); Assert.Equal(10, silence.End, 0.021); });
         var shifted = Assert.Single(scoped.Findings);
