@@ -349,7 +349,7 @@ public partial class TvOptimaWindow
         var idle = _work is null;
         var ready = idle && Source is not null && File.Exists(_ffmpeg) && File.Exists(_ffprobe) && TryOptions(out _);
         PickSource.IsEnabled = Tracks.IsEnabled = BitrateBox.IsEnabled = TargetText.IsEnabled = NormalizeBox.IsEnabled = CompressionBox.IsEnabled = idle;
-        UseLoadedSource.IsEnabled = idle && _loaded().Path is not null;
+        UseLoadedSource.IsEnabled = idle;
         StartText.IsEnabled = EndText.IsEnabled = idle && Source is not null;
         AnalyzeButton.IsEnabled = PreviewButton.IsEnabled = Prepare.IsEnabled = ready;
         ListenA.IsEnabled = ListenB.IsEnabled = idle && _preview is not null;

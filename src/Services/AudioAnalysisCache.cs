@@ -8,8 +8,9 @@ using FpsAudioDemux.Models;
 namespace FpsAudioDemux.Services;
 
 /// <summary>
-/// Per-user store of finished analyses, keyed by the source's content hash, the FFmpeg build, the
-/// track and the scope, so the same audio is not decoded twice.
+/// Per-user store of finished analyses, keyed by the source's path and content hash, the FFmpeg
+/// build, the track and the scope, so the same audio is not decoded twice. The path is part of the
+/// key because the stored report names its file.
 /// </summary>
 internal sealed class AudioAnalysisCache(string directory)
 {
@@ -31,7 +32,7 @@ internal sealed class AudioAnalysisCache(string directory)
         await using (var file = File.OpenRead(path))
             hash = Convert.ToHexString(await SHA256.HashDataAsync(file, token).ConfigureAwait(false));
         var tool = new FileInfo(ffmpeg);
-        var text = string.Join("|", MeasurementRevision, hash, tool.FullName, tool.Length, tool.LastWriteTimeUtc.Ticks,
+        var text = string.Join("|", MeasurementRevision, Path.GetFullPath(path), hash, tool.FullName, tool.Length, tool.LastWriteTimeUtc.Ticks,
             track.Index, track.Codec, track.Channels, track.Layout, track.SampleRate,
             scope.Mode, scope.StartSeconds.ToString("R", CultureInfo.InvariantCulture), scope.EndSeconds?.ToString("R", CultureInfo.InvariantCulture));
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));

@@ -28,8 +28,11 @@ public sealed class AnalysisCacheTests : IDisposable
         Assert.Equal((result.Waveform.Count, result.Waveform.Frames, result.Waveform.FramesPerBucket), (cached.Waveform.Count, cached.Waveform.Frames, cached.Waveform.FramesPerBucket));
         Assert.Equal(result.Waveform.Read(3, 1), cached.Waveform.Read(3, 1));
 
-        // Another scope and changed content each give another key.
+        // Another scope, the same content under another name and changed content each give another key.
         Assert.NotEqual(key, await AudioAnalysisCache.KeyAsync(input, Media.Ffmpeg, source.Track, new AudioAnalysisScope(AudioAnalysisMode.Quick), CancellationToken.None));
+        var copy = _media.Path("copy.wav");
+        File.Copy(input, copy);
+        Assert.NotEqual(key, await AudioAnalysisCache.KeyAsync(copy, Media.Ffmpeg, source.Track, default, CancellationToken.None));
         await using (var file = File.OpenWrite(input)) { file.Seek(-1, SeekOrigin.End); file.WriteByte(1); }
         var changed = await AudioAnalysisCache.KeyAsync(input, Media.Ffmpeg, source.Track, default, CancellationToken.None);
         Assert.NotEqual(key, changed);
