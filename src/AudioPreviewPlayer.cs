@@ -146,8 +146,8 @@ internal sealed class AudioPreviewPlayer
       Path.Combine(Path.GetTempPath(), $"fps-preview-{Guid.NewGuid():N}.wav");
     try
     {
-      // Render at most 45 seconds past the start; MediaEnded then loads the next chunk from
-      // _chunkEnd until request.End is reached.
+      // Render at most 45 seconds past the start; MediaEnded, or the end of a direct WAV clip,
+      // then loads the next chunk from _chunkEnd until request.End is reached.
       var end = Math.Min(request.End, start + 45);
       if (request.Pcm != null && !_deviceFallback)
       {
@@ -237,7 +237,12 @@ internal sealed class AudioPreviewPlayer
     if (_request is not { } request || (_pcm == null && _player.Source == null)) return;
     var fault = _pcm?.Error;
     if (fault != null) { Stop(); _status.Text = "Predvajanje ni uspelo · " + fault.Message; return; }
-    if (_pcm?.Ended == true) { Stop(); _status.Text = "Predvajanje končano · " + request.Description; return; }
+    if (_pcm?.Ended == true)
+    {
+      // A direct WAV clip holds one chunk only, so the next chunk loads from its end.
+      if (request.Pcm == null && _chunkEnd + .001 < request.End) { _ = LoadAsync(request, _chunkEnd); return; }
+      Stop(); _status.Text = "Predvajanje končano · " + request.Description; return;
+    }
     // Clamp so the playhead never draws past the requested end even if the backend overshoots.
     var playhead = Math.Min(request.End, PositionSeconds);
     _plot?.SetPlayhead(playhead);

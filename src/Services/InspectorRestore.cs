@@ -219,7 +219,7 @@ internal static class InspectorRestore
             if (!original.Labels.SequenceEqual(reference_count.Labels) || reference_count.Frames - referenceStart < previewEnd - start)
                 throw new ArgumentException("Referenca nima enake razporeditve ali dovolj vzorcev za predogled.");
         }
-        await RenderAsync(ffmpeg, input, start, previewEnd, edit, plan.Reference, referenceStart, output, true, channel, token).ConfigureAwait(false);
+        await RenderAsync(ffmpeg, input, start, previewEnd, edit, plan.Action == RestoreAction.Replace ? plan.Reference : null, referenceStart, output, true, channel, token).ConfigureAwait(false);
         // A WAV holding only its header, at most 80 bytes, is treated as an empty preview.
         if (new FileInfo(output).Length <= 80) throw new InvalidDataException("Predogled je prazen.");
     }

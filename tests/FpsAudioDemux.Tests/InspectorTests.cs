@@ -84,7 +84,8 @@ public sealed class InspectorTests : IDisposable
         Assert.Contains("Odstranitev uvoda premakne preostali zvok", cut.Summary);
 
         var preview = _media.Path("preview.wav");
-        await InspectorRestore.PreviewAsync(Media.Ffmpeg, source, new RestorePlan(RestoreAction.Mute, 1, 2, Channels: [2]), preview, CancellationToken.None, 2);
+        // A reference left in a Mute plan is ignored, as in the export.
+        await InspectorRestore.PreviewAsync(Media.Ffmpeg, source, new RestorePlan(RestoreAction.Mute, 1, 2, Channels: [2], Reference: clean), preview, CancellationToken.None, 2);
         var clip = (await MediaProbe.ReadAsync(Media.Ffprobe, preview)).Tracks.Single();
         Assert.Equal((1, 1.0), (clip.Channels, clip.DurationSeconds));
         Assert.Equal(double.NegativeInfinity, (await AudioAnalysisService.AnalyzeAsync(Media.Ffmpeg, preview, clip, null, CancellationToken.None)).Report.Channels[0].SamplePeakDbfs);
