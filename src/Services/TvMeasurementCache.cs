@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace FpsAudioDemux.Services;
 
-// BE-P09: cache hash-ključem izvorne datoteke. Ista vsebina se ne meri dvakrat.
+// Cache s hash-ključem izvorne datoteke. Ista vsebina se ne meri dvakrat.
 internal sealed class TvMeasurementCache
 {
     /// <summary>
