@@ -222,18 +222,18 @@ public partial class AudioAnalysisWindow
         if (_operation is not null || _correctionAudition is not { } audition) return;
         // Matching applies only when a matched pair exists.
         var matched = CorrectionMatch.IsChecked == true && audition.MatchedA is not null;
-        var channels = after ? matched ? audition.MatchedB : audition.B
+        var clip = after ? matched ? audition.MatchedB : audition.B
             : matched ? audition.MatchedA : audition.A;
         // Pressing the same variant again resumes it. Switching variants restarts playback from
         // the start of the section.
-        if (_correctionPlaying == channels && _playback.Resume()) return;
-        _correctionPlaying = channels;
+        if (_correctionPlaying == clip && _playback.Resume()) return;
+        _correctionPlaying = clip;
         var label = after ? "B · popravljeno" : "A · izvirnik";
         if (matched) label += " · glasnost izenačena za poslušanje";
         await _playback.PlayAsync(new PreviewRequest(audition.Start, audition.End, label, async (_, _, target, token) =>
         {
             await using var input = new FileStream(
-                channels, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 65536, true);
+                clip, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 65536, true);
             await using var output = new FileStream(target, FileMode.CreateNew,
                 FileAccess.Write, FileShare.None, 65536, true);
             await input.CopyToAsync(output, token);

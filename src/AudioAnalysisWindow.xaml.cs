@@ -1217,7 +1217,7 @@ public partial class AudioAnalysisWindow
             return false;
         }
         scope = new AudioAnalysisScope(AudioAnalysisMode.Segment, start,
-            duration is { } end2 ? Math.Min(end, end2) : end);
+            duration is { } limit ? Math.Min(end, limit) : end);
         if (Track is { } selectedTrack)
         {
             // Bounds throws ArgumentException when the range does not fit this sample rate. Its

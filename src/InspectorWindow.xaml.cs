@@ -313,7 +313,7 @@ public partial class InspectorWindow : Window
         if (_work != null) return Task.CompletedTask;
         // The end is clamped to a known positive track length; an empty or reversed range plays
         // nothing.
-        if (source.Track.DurationSeconds is { } track && track > 0) end = Math.Min(end, track);
+        if (source.Track.DurationSeconds is { } duration && duration > 0) end = Math.Min(end, duration);
         return end <= start ? Task.CompletedTask :
             _playback.PlayAsync(AudioPreviewPlayer.Original(_ffmpeg, source, start, end, picker, kind), plot);
     }
@@ -649,7 +649,7 @@ public partial class InspectorWindow : Window
         if (!TryRange(out var start, out var end)) return false;
         // Channel labels load asynchronously; until they arrive there is no plan.
         if (_restoreLabels.Length == 0) { Status.Text = "Počakaj, da se naloži razporeditev kanalov."; return false; }
-        int[]? channels = null; int? primary = null, secondary = null;
+        int[]? channels = null; int? leftRear = null, rightRear = null;
         if (RestoreModeValue is RestoreAction.Mute or RestoreAction.PreserveGoodChannels)
         {
             channels = RestoreChannels.Items.OfType<ChannelChoice>().Where(choice => choice.Selected).Select(choice => choice.Index).ToArray();
@@ -661,11 +661,11 @@ public partial class InspectorWindow : Window
         }
         if (RestoreModeValue == RestoreAction.RearReplacement)
         {
-            primary = (LeftRear.SelectedItem as ChannelChoice) is { Index: >= 0 } left ? left.Index : null;
-            secondary = (RightRear.SelectedItem as ChannelChoice) is { Index: >= 0 } right ? right.Index : null;
+            leftRear = (LeftRear.SelectedItem as ChannelChoice) is { Index: >= 0 } left ? left.Index : null;
+            rightRear = (RightRear.SelectedItem as ChannelChoice) is { Index: >= 0 } right ? right.Index : null;
             // && binds tighter than ||: at least one rear source must be chosen and the clean box
             // ticked.
-            if (primary is null && secondary is null || CleanRearConfirmed.IsChecked != true)
+            if (leftRear is null && rightRear is null || CleanRearConfirmed.IsChecked != true)
             {
                 Status.Text = "Izberi vsaj en prostorski vir in potrdi, da je izbrani vir čist.";
                 return false;
@@ -684,18 +684,18 @@ public partial class InspectorWindow : Window
             }
         }
         AudioSource? reference = null;
-        var replacement = 0.0;
+        var referenceStart = 0.0;
         if (RestoreModeValue == RestoreAction.Replace)
         {
             if (_referencePath is not { } path || ReferenceTracks.SelectedItem is not TrackItem item ||
-                !AudioAnalysisTime.TryParse(ReferenceStart.Text, out replacement))
+                !AudioAnalysisTime.TryParse(ReferenceStart.Text, out referenceStart))
             {
                 Status.Text = "Izberi čisto referenčno sled in vnesi njen začetek."; return false;
             }
             reference = new AudioSource(path, item.Track);
         }
         // Fade is entered in milliseconds and stored in seconds, so 5 ms becomes 0.005.
-        plan = new(RestoreModeValue, start, end, null, reference, replacement, channels, primary, secondary, gain, fade / 1000.0);
+        plan = new(RestoreModeValue, start, end, null, reference, referenceStart, channels, leftRear, rightRear, gain, fade / 1000.0);
         return true;
     }
     private static bool TryNumber(string input, out double value) =>

@@ -114,9 +114,9 @@ static class AudioAnalysisService
         if (accumulator.Waveform.Frames == 0) throw new InvalidDataException("Izbrana sled nima dekodiranih vzorcev.");
         // When the reported layout has no names, the channel count is read from text such as "6
         // channels".
-        var layout = Names(log.OutputLayout ?? "", layouts) is { } resolved ? resolved.Length : ReadChannelCount(log.OutputLayout);
+        var outputChannels = Names(log.OutputLayout ?? "", layouts) is { } resolved ? resolved.Length : ReadChannelCount(log.OutputLayout);
         // A mismatch here would mean the interleaved samples were split into the wrong channels.
-        if (log.OutputRate != track.SampleRate || layout != track.Channels)
+        if (log.OutputRate != track.SampleRate || outputChannels != track.Channels)
             throw new InvalidDataException("FFmpeg je vrnil nepričakovano število kanalov ali vzorčno hitrost.");
         if (!quick && log.TruePeaks.Any(peak => peak is null))
             throw new InvalidDataException("FFmpeg ni vrnil meritve pravega vrha za vse kanale.");

@@ -130,10 +130,10 @@ public static class AudioConversion
                 string sourceHash = MediaProbe.ParsePayloadHash(await File.ReadAllTextAsync(sourceHashFile, token));
                 // Stream 0 is the only stream in the temporary file, so this hashes the copied
                 // payload for comparison.
-                string channelSignature = await MediaProbe.CopiedPayloadHashAsync(ffmpeg, temporary, 0, token, job.Track.Codec);
-                if (sourceHash != channelSignature)
+                string copiedHash = await MediaProbe.CopiedPayloadHashAsync(ffmpeg, temporary, 0, token, job.Track.Codec);
+                if (sourceHash != copiedHash)
                     throw new InvalidOperationException("Kodirani zvočni podatki se po izvozu ne ujemajo. Izhod ni shranjen.");
-                progress.Report(new(0.99, "Zvočni podatki preverjeni", $"Čas · Celovitost izhoda: {phase.Elapsed.TotalSeconds:0.000} s. SHA-256: {channelSignature}" + (job.Track.Codec == "aac" ? " (AAC brez ovoja ADTS)." : "."), ProgressPhase.Verification, total.Elapsed));
+                progress.Report(new(0.99, "Zvočni podatki preverjeni", $"Čas · Celovitost izhoda: {phase.Elapsed.TotalSeconds:0.000} s. SHA-256: {copiedHash}" + (job.Track.Codec == "aac" ? " (AAC brez ovoja ADTS)." : "."), ProgressPhase.Verification, total.Elapsed));
                 if (job.Track.IsDts && string.IsNullOrWhiteSpace(job.Track.Profile))
                     progress.Report(new TaskStatus(0.99, "DTS paketi preverjeni", "FFprobe izvornega profila ne podaja; profil ni potrjen, zvočni podatki pa so enaki.", ProgressPhase.Verification, total.Elapsed));
             }

@@ -76,8 +76,7 @@ internal static class AudioCorrection
             for (int attempt = 1; attempt <= MaxAttempts; attempt++)
             {
                 progress?.Report($"Pripravljam in preverjam izhod WAV · {attempt}/{MaxAttempts} …");
-                string f = $",volume={N(gain)}dB{limiter},volume={N(postGain)}dB";
-                await RenderAsync(ffmpeg, input, f, output, token).ConfigureAwait(false);
+                await RenderAsync(ffmpeg, input, $",volume={N(gain)}dB{limiter},volume={N(postGain)}dB", output, token).ConfigureAwait(false);
                 var outputTrack = await ProbeAsync(ffprobe, output, token).ConfigureAwait(false);
                 var after = await MeasureAsync(ffmpeg, new AudioSource(output, outputTrack), token).ConfigureAwait(false);
                 VerifyStructure(before, after);
@@ -179,13 +178,13 @@ internal static class AudioCorrection
             await Level(correctedSource, correctedLevel, -headroom).ConfigureAwait(false);
             // Auditioning intentionally removes differing intrinsic loudness: both
             // clips are matched from the two already confirmed integrated values.
-            if (analyzedOriginal.Loudness.IntegratedLufs is { } lo && lo > -70 &&
-                analyzedCorrected.Loudness.IntegratedLufs is { } lc && lc > -70)
+            if (analyzedOriginal.Loudness.IntegratedLufs is { } originalLufs && originalLufs > -70 &&
+                analyzedCorrected.Loudness.IntegratedLufs is { } correctedLufs && correctedLufs > -70)
             {
                 // Matching lowers the louder clip to the quieter one, so the matched gains are
                 // never positive.
-                double target = Math.Min(lo, lc), originalGain = target - lo;
-                double correctedGain = target - lc;
+                double target = Math.Min(originalLufs, correctedLufs), originalGain = target - originalLufs;
+                double correctedGain = target - correctedLufs;
                 // Headroom is computed again after matching, since the match gains move the peaks.
                 double matchedHeadroom = Math.Max(0, Math.Max(Peak(analyzedOriginal) + originalGain, Peak(analyzedCorrected) + correctedGain) + 1);
                 await Level(originalSource, originalMatched, originalGain - matchedHeadroom).ConfigureAwait(false);

@@ -4,7 +4,7 @@ namespace FpsAudioDemux.Services;
 
 internal sealed class ConversionProgress
 {
-    private readonly double? expectedDuration;
+    private readonly double? _expectedDuration;
     private readonly TimeProvider _clock;
     private readonly long _started;
     private TimeSpan _lastRateTime;
@@ -16,19 +16,19 @@ internal sealed class ConversionProgress
 
     public ConversionProgress(double? expectedDuration, TimeProvider? clock = null)
     {
-        this.expectedDuration = expectedDuration;
+        _expectedDuration = expectedDuration;
         _clock = clock ?? TimeProvider.System;
         _started = _clock.GetTimestamp();
     }
 
     public TimeSpan Elapsed => _clock.GetElapsedTime(_started);
 
-    public Models.TaskStatus Update(TimeSpan elapsed)
+    public Models.TaskStatus Update(TimeSpan outputTime)
     {
         var now = Elapsed;
         var elapsedSinceRate = now - _lastRateTime;
         var sampleSeconds = elapsedSinceRate.TotalSeconds;
-        var mediaStep = elapsed.TotalSeconds - _lastMediaSeconds;
+        var mediaStep = outputTime.TotalSeconds - _lastMediaSeconds;
         // The speed estimate is only refreshed after at least 100 ms of wall time and real media
         // progress, avoiding division by tiny intervals.
         if (sampleSeconds >= 0.1 && mediaStep > 0)
@@ -42,13 +42,13 @@ internal sealed class ConversionProgress
                 : sample;
             _rateSamples++;
             _lastRateTime = now;
-            _lastMediaSeconds = elapsed.TotalSeconds;
+            _lastMediaSeconds = outputTime.TotalSeconds;
         }
 
         // The fraction is capped at 0.99 so progress never shows complete before the conversion
         // actually finishes.
-        double? fraction = expectedDuration is > 0
-            ? Math.Clamp(elapsed.TotalSeconds / expectedDuration.Value, 0, 0.99)
+        double? fraction = _expectedDuration is > 0
+            ? Math.Clamp(outputTime.TotalSeconds / _expectedDuration.Value, 0, 0.99)
             : null;
         var label = fraction is { } value ? $"{(int)Math.Floor(value * 100)} %" : "Obdelujem ...";
         bool log;
@@ -62,8 +62,8 @@ internal sealed class ConversionProgress
         }
         else
         {
-            log = elapsed.TotalSeconds - _lastUnknownSeconds >= 3;
-            if (log) _lastUnknownSeconds = elapsed.TotalSeconds;
+            log = outputTime.TotalSeconds - _lastUnknownSeconds >= 3;
+            if (log) _lastUnknownSeconds = outputTime.TotalSeconds;
         }
         TimeSpan? eta = null;
         // Wait for a stable startup sample and a known source before promising a completion time.
@@ -72,15 +72,15 @@ internal sealed class ConversionProgress
             && fraction is > 0.01 and < 0.98
             && (now - _lastRateTime).TotalSeconds <= 3
             && _smoothedSpeed is > 0
-            && expectedDuration is > 0)
+            && _expectedDuration is > 0)
         {
             // Remaining media seconds divided by speed: 600 s left at 2× speed gives a 300 s
             // estimate.
-            var seconds = (expectedDuration.Value - elapsed.TotalSeconds) / _smoothedSpeed.Value;
+            var seconds = (_expectedDuration.Value - outputTime.TotalSeconds) / _smoothedSpeed.Value;
             if (double.IsFinite(seconds) && seconds > 0 && seconds < TimeSpan.MaxValue.TotalSeconds)
                 eta = TimeSpan.FromSeconds(seconds);
         }
-        return new(fraction, label, log ? $"Obdelano {elapsed:hh\\:mm\\:ss} · {label}" : null,
+        return new(fraction, label, log ? $"Obdelano {outputTime:hh\\:mm\\:ss} · {label}" : null,
             ProgressPhase.Processing, now, eta);
     }
 }

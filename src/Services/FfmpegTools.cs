@@ -221,10 +221,10 @@ public sealed class FfmpegTools
         // Progress is null when the length is unknown or zero; clamped so an oversize body never
         // shows over 100 %.
         double? progress = length is > 0 ? Math.Clamp((double)received / length.Value, 0, 1) : null;
-        var received2 = $"{received / 1048576.0:0.00} MiB";
+        var receivedText = $"{received / 1048576.0:0.00} MiB";
         var downloadMessage = progress is { } p
-            ? $"Prenos FFmpeg · {received2} / {length!.Value / 1048576.0:0.00} MiB · {Math.Floor(p * 100):0} %"
-            : $"Prenos FFmpeg · {received2} · skupna velikost ni znana";
+            ? $"Prenos FFmpeg · {receivedText} / {length!.Value / 1048576.0:0.00} MiB · {Math.Floor(p * 100):0} %"
+            : $"Prenos FFmpeg · {receivedText} · skupna velikost ni znana";
         // Rate needs at least 250 ms elapsed to avoid wild estimates, e.g. 5 MiB after 2 s gives
         // 2.50 MiB/s.
         if (received > 0 && elapsed.TotalSeconds >= 0.25)

@@ -58,8 +58,8 @@ internal static class InspectorRestore
             // damaged segment, e.g. 2 s at 48000 Hz needs 96000 frames from referenceStart.
             referenceStart = new AudioAnalysisScope(AudioAnalysisMode.Segment, plan.ReferenceStart, plan.ReferenceStart + (double)(end - start) / rate).Bounds(rate).Start;
             progress?.Report("Preverjam čisto referenčno sled …");
-            var reference_count = await CountAsync(ffmpeg, reference, token).ConfigureAwait(false);
-            if (!original.Labels.SequenceEqual(reference_count.Labels) || reference_count.Frames - referenceStart < end - start)
+            var referenceCount = await CountAsync(ffmpeg, reference, token).ConfigureAwait(false);
+            if (!original.Labels.SequenceEqual(referenceCount.Labels) || referenceCount.Frames - referenceStart < end - start)
                 throw new ArgumentException("Referenca nima enake razporeditve ali dovolj vzorcev od izbranega začetka.");
         }
         // The file is split into untouched head, edited middle and untouched tail. A cut simply
@@ -215,8 +215,8 @@ internal static class InspectorRestore
             if (reference.Track.SampleRate != rate || reference.Track.Channels != input.Track.Channels)
                 throw new ArgumentException("Referenca mora imeti enako vzorčno frekvenco in število kanalov.");
             referenceStart = new AudioAnalysisScope(AudioAnalysisMode.Segment, plan.ReferenceStart, plan.ReferenceStart + (double)(end - start) / rate).Bounds(rate).Start;
-            var reference_count = await CountAsync(ffmpeg, reference, token, (double)(referenceStart + previewEnd - start) / rate + .05).ConfigureAwait(false);
-            if (!original.Labels.SequenceEqual(reference_count.Labels) || reference_count.Frames - referenceStart < previewEnd - start)
+            var referenceCount = await CountAsync(ffmpeg, reference, token, (double)(referenceStart + previewEnd - start) / rate + .05).ConfigureAwait(false);
+            if (!original.Labels.SequenceEqual(referenceCount.Labels) || referenceCount.Frames - referenceStart < previewEnd - start)
                 throw new ArgumentException("Referenca nima enake razporeditve ali dovolj vzorcev za predogled.");
         }
         await RenderAsync(ffmpeg, input, start, previewEnd, edit, plan.Action == RestoreAction.Replace ? plan.Reference : null, referenceStart, output, true, channel, token).ConfigureAwait(false);
@@ -243,10 +243,10 @@ internal static class InspectorRestore
                 InspectorMedia.AddInput(args, reference);
                 // Reuses the sample-trimming graph for input 1 by replacing its leading input
                 // label.
-                var ref_graph = $"[1:{reference.Track.Index}]" + AudioAnalysisService.SampleGraph(reference.Track.Index, (referenceStart, referenceStart + end - start)).Split(']', 2)[1];
+                var referenceGraph = $"[1:{reference.Track.Index}]" + AudioAnalysisService.SampleGraph(reference.Track.Index, (referenceStart, referenceStart + end - start)).Split(']', 2)[1];
                 // normalize=0 keeps amix from scaling the two inputs, so the crossfade sums at
                 // unity.
-                graph += Write(Hold) + "[original];" + ref_graph + Write(Replacement) + "[clean];[original][clean]amix=inputs=2:normalize=0:duration=shortest";
+                graph += Write(Hold) + "[original];" + referenceGraph + Write(Replacement) + "[clean];[original][clean]amix=inputs=2:normalize=0:duration=shortest";
             }
             else if (edit.Rear.Count > 0) graph += Write(Rear);
             else if (edit.Muted.Length > 0) graph += Write(Mute);

@@ -37,8 +37,8 @@ internal static class MeasurementInterpretation
         double limit = profile == MeasurementProfile.TvOptima && stereo ? -2 : 0;
         // These layouts may be quiet on purpose. The softer wording is used only under the Film
         // profile, and the Low rating itself still applies whatever the profile.
-        bool lowBySpatialOrLow = channel.Channel switch { "LFE" or "LFE2" or "SL" or "BL" or "SR" or "BR" or "BC" => true, _ => false };
-        string lowContext = profile == MeasurementProfile.Film && lowBySpatialOrLow ? "Prostorski oziroma LFE kanal je lahko namerno tih." : "Upoštevaj vsebino in vlogo kanala.";
+        bool mayBeQuiet = channel.Channel switch { "LFE" or "LFE2" or "SL" or "BL" or "SR" or "BR" or "BC" => true, _ => false };
+        string lowContext = profile == MeasurementProfile.Film && mayBeQuiet ? "Prostorski oziroma LFE kanal je lahko namerno tih." : "Upoštevaj vsebino in vlogo kanala.";
         // DcOffset is a fraction of full scale, so 0.012 becomes 1.2 % and is then compared with
         // the threshold by absolute value.
         double dcPercent = channel.DcOffset * 100;

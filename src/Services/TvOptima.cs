@@ -124,11 +124,11 @@ internal static class TvOptima
                 // Raising the log level to info makes FFmpeg print the loudnorm JSON on stderr,
                 // which the linear path reads back to confirm the normalization type.
                 var arguments = InspectorMedia.Input(source); if (tryLinear) { arguments[2] = "info"; arguments.Add("-nostats"); }
-                string process = !tryLinear
+                string normalization = !tryLinear
                     ? "volume=" + N(gain) + "dB:precision=double"
                     : Filter(options.TargetLufs) + ":measured_I=" + N(input.Integrated!.Value) + ":measured_LRA=" + N(input.Range!.Value) +
                       ":measured_TP=" + N(input.Peak!.Value) + ":measured_thresh=" + N(input.Threshold!.Value) + ":linear=true";
-                arguments.AddRange(["-y", "-filter_complex", graph + "," + process + ",aresample=48000[out]", "-map", "[out]", "-c:a", "ac3",
+                arguments.AddRange(["-y", "-filter_complex", graph + "," + normalization + ",aresample=48000[out]", "-map", "[out]", "-c:a", "ac3",
                     "-b:a", $"{options.Bitrate}k", "-dialnorm", "-31", "-f", "ac3", temporary]);
                 var result = await RunAsync(ffmpeg, arguments, progress, $"Prilagajam glasnost in kodiram Dolby Digital AC-3 · poskus {attempt}", analysis.Mix.Seconds, token).ConfigureAwait(false);
                 if (result.Code != 0) throw new InvalidDataException("Kodiranje TV zvoka ni uspelo. " + result.Output.Trim());
@@ -180,19 +180,19 @@ internal static class TvOptima
                     messages.Add("Po meritvi kodiranega izhoda je bila raven znižana in zvok ponovno kodiran.");
                     continue;
                 }
-                double? actual = double.IsFinite(peak) ? peak : null, sample = actual == null ? null : final.Loudness.IntegratedLufs,
-                    range = actual == null ? null : final.Loudness.RangeLu;
+                double? truePeak = double.IsFinite(peak) ? peak : null, integrated = truePeak == null ? null : final.Loudness.IntegratedLufs,
+                    range = truePeak == null ? null : final.Loudness.RangeLu;
                 if (final.Notices?.Any(n => n.Level != AudioNoticeLevel.Information) == true)
                     messages.AddRange(final.Notices.Where(n => n.Level != AudioNoticeLevel.Information).Select(n => n.Message).Distinct());
-                var targetExplanation = ExplainTarget(options, sample, gain, peakLimited);
-                string summary = FormatResult(source, output, options, analysis, sample, actual, range, clips, gain, attempt,
+                var targetExplanation = ExplainTarget(options, integrated, gain, peakLimited);
+                string summary = FormatResult(source, output, options, analysis, integrated, truePeak, range, clips, gain, attempt,
                     method, messages, final.DurationSeconds, targetExplanation.Explanation);
                 token.ThrowIfCancellationRequested();
                 progress?.Report(new TvProgress(scope.Mode == AudioAnalysisMode.Segment ? "Shranjujem preverjeni testni AC-3" : "Shranjujem preverjeni AC-3", 0, null, false, false));
                 // The file moves into place only after every check passed; on any exception the
                 // finally block removes the temporary file instead.
                 File.Move(temporary, output);
-                return new TvResult(output, analysis, sample, actual, range, clips, gain, attempt, method, summary, final.DurationSeconds, targetExplanation);
+                return new TvResult(output, analysis, integrated, truePeak, range, clips, gain, attempt, method, summary, final.DurationSeconds, targetExplanation);
             }
             throw new InvalidDataException("Varnega linearnega AC-3 izhoda ni mogoče potrditi.");
         }
@@ -274,11 +274,10 @@ internal static class TvOptima
         // Checked after parsing so a missing JSON block reports as missing measurements before the
         // empty-decode case.
         if (result.DecodedSeconds <= 0) throw new InvalidDataException("Izbrani odsek nima dekodiranega zvoka.");
-        return new TvLoudness(PositiveDouble("input_i"), PositiveDouble("input_tp"), PositiveDouble("input_lra"), PositiveDouble("input_thresh"), result.DecodedSeconds);
+        return new TvLoudness(FiniteDouble("input_i"), FiniteDouble("input_tp"), FiniteDouble("input_lra"), FiniteDouble("input_thresh"), result.DecodedSeconds);
 
-        // Despite the name, any finite number is accepted; an unparsable or non-finite field
-        // becomes null.
-        double? PositiveDouble(string field) => double.TryParse(root.GetProperty(field).GetString(), NumberStyles.Float,
+        // Any finite number is accepted; an unparsable or non-finite field becomes null.
+        double? FiniteDouble(string field) => double.TryParse(root.GetProperty(field).GetString(), NumberStyles.Float,
             CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? value : null;
     }
 
