@@ -144,8 +144,8 @@ public partial class AudioAnalysisWindow
                 && (position < WaveScroll.Value || position > WaveScroll.Value + _visibleSeconds))
                 SetViewport(position - _visibleSeconds / 2, _visibleSeconds);
         };
-        SpectrumFloor.Text = $"{-100:0} dBFS";
-        SpectrumCeiling.Text = $"{0:0} dBFS";
+        SpectrumFloor.Text = $"{SpectrogramData.FloorDb:0} dBFS";
+        SpectrumCeiling.Text = $"{SpectrogramData.CeilingDb:0} dBFS";
         _plot.SelectionChanged += (_, _) => ShowSelection();
         _clock.Tick += (_, _) => RenderTime();
         ModeBox.ItemsSource = new[]
@@ -165,9 +165,9 @@ public partial class AudioAnalysisWindow
         WriteThresholds();
         ShowCorrectionImpact();
         foreach (var value in new[] { MomentaryText, ShortTermText, IntegratedText })
-            ((FrameworkElement)value.Parent).ToolTip = "LUFS približa glasnost, kot jo zaznamo pri poslušanju. Trenutna meritev zajema 0,4 s, kratkotrajna 3 s, integrirana pa ves izmerjeni odsek. Cilj je odvisen od načina predvajanja.";
-        ((FrameworkElement)LraText.Parent).ToolTip = "LRA (LU) pokaže, koliko se zaznana glasnost spreminja med odseki. Vrednost je odvisna od vsebine in trajanja meritve. Po potrebi primerjaj tih in glasen prizor.";
-        DrSummary.ToolTip = DrGrid.ToolTip = "DR (dB) primerja najvišje zvočne vrhove s povprečno ravnjo glasnejših odsekov. Majhna vrednost pomeni manj razlike med vrhovi in glasnejšim delom zvoka. Velika vrednost pomeni več izrazitih vrhov.";
+            ((FrameworkElement)value.Parent).ToolTip = MeasurementInterpretation.LoudnessHelp;
+        ((FrameworkElement)LraText.Parent).ToolTip = MeasurementInterpretation.LraHelp;
+        DrSummary.ToolTip = DrGrid.ToolTip = MeasurementInterpretation.DrHelp;
         UpdateDrDetail();
         // The metric columns start at index 2, after Channel and Rating. MetricHelp must list its
         // entries in the same order as those columns.
@@ -790,7 +790,7 @@ public partial class AudioAnalysisWindow
         DrRating.Content = new MeasurementRating(MeasurementStatus.Unrated,
             "Velikost razpona je odvisna od vsebine. Iz same vrednosti ni mogoče potrditi težave.");
         DrDetail.Text = result +
-            "DR (dB) primerja najvišje zvočne vrhove s povprečno ravnjo glasnejših odsekov. Majhna vrednost pomeni manj razlike med vrhovi in glasnejšim delom zvoka. Velika vrednost pomeni več izrazitih vrhov.\n"
+            MeasurementInterpretation.DrHelp + "\n"
             + note + " Če moraš pogosto spreminjati glasnost ali težko razumeš govor, poslušaj tih in glasen prizor.";
     }
 
@@ -919,18 +919,18 @@ public partial class AudioAnalysisWindow
                 var context = Metric switch
                 {
                     "Pravi vrh" => "Pravi vrh (dBTP) oceni najvišjo raven tudi med vzorci. Nad 0 dBTP opozarja na tveganje preobremenitve. Za slišni učinek poslušaj odsek z vrhom. Preseganje med vzorci samo po sebi ne potrdi odrezanih vzorcev.",
-                    "Vzorčni vrh" => "Vzorčni vrh (dBFS) pokaže najvišjo raven med posameznimi vzorci. Nad 0 dBFS pomeni preseganje polne digitalne ravni. Poslušaj najglasnejši odsek, da oceniš, ali slišiš popačenje.",
-                    "Maks. RMS" => "RMS (dBFS) opisuje povprečno raven signala. Najnižji in najvišji RMS primerjata 50-ms odseke, skupni RMS zajema celotno meritev. Tih prostorski kanal je lahko nameren.",
-                    "Min. RMS" => "RMS (dBFS) opisuje povprečno raven signala. Najnižji in najvišji RMS primerjata 50-ms odseke, skupni RMS zajema celotno meritev. Tih prostorski kanal je lahko nameren.",
-                    "Skupni RMS" => "RMS (dBFS) opisuje povprečno raven signala. Najnižji in najvišji RMS primerjata 50-ms odseke, skupni RMS zajema celotno meritev. Tih prostorski kanal je lahko nameren.",
+                    "Vzorčni vrh" => MeasurementInterpretation.PeakHelp,
+                    "Maks. RMS" => MeasurementInterpretation.RmsHelp,
+                    "Min. RMS" => MeasurementInterpretation.RmsHelp,
+                    "Skupni RMS" => MeasurementInterpretation.RmsHelp,
                     "Možen clipping" => "Možen clipping šteje vzorce blizu polne skale. Drugi števec pokaže dejanske prekoračitve v dekodiranem PCM. Poslušaj glasne odseke, da oceniš morebitno slišnost. Iz števca ni mogoče določiti vzroka ali potrditi predhodnega rezanja.",
                     "Vzorci nad 0 dBFS" => "Možen clipping šteje vzorce blizu polne skale. Drugi števec pokaže dejanske prekoračitve v dekodiranem PCM. Poslušaj glasne odseke, da oceniš morebitno slišnost. Iz števca ni mogoče določiti vzroka ali potrditi predhodnega rezanja.",
-                    "DC odmik" => "DC odmik pokaže, koliko je sredina signala premaknjena od ničle, v odstotkih polne skale. Večji trajni odmik lahko zmanjša prostor za glasne vrhove. Preveri valovno obliko in izvor.",
-                    "Najvišja trenutna glasnost" => "LUFS približa glasnost, kot jo zaznamo pri poslušanju. Trenutna meritev zajema 0,4 s, kratkotrajna 3 s, integrirana pa ves izmerjeni odsek. Cilj je odvisen od načina predvajanja.",
-                    "Najvišja kratkotrajna glasnost" => "LUFS približa glasnost, kot jo zaznamo pri poslušanju. Trenutna meritev zajema 0,4 s, kratkotrajna 3 s, integrirana pa ves izmerjeni odsek. Cilj je odvisen od načina predvajanja.",
-                    "Integrirana glasnost" => "LUFS približa glasnost, kot jo zaznamo pri poslušanju. Trenutna meritev zajema 0,4 s, kratkotrajna 3 s, integrirana pa ves izmerjeni odsek. Cilj je odvisen od načina predvajanja.",
-                    "Razpon glasnosti (LRA)" => "LRA (LU) pokaže, koliko se zaznana glasnost spreminja med odseki. Vrednost je odvisna od vsebine in trajanja meritve. Po potrebi primerjaj tih in glasen prizor.",
-                    "Dinamični razpon (DR)" => "DR (dB) primerja najvišje zvočne vrhove s povprečno ravnjo glasnejših odsekov. Majhna vrednost pomeni manj razlike med vrhovi in glasnejšim delom zvoka. Velika vrednost pomeni več izrazitih vrhov.",
+                    "DC odmik" => MeasurementInterpretation.DcHelp,
+                    "Najvišja trenutna glasnost" => MeasurementInterpretation.LoudnessHelp,
+                    "Najvišja kratkotrajna glasnost" => MeasurementInterpretation.LoudnessHelp,
+                    "Integrirana glasnost" => MeasurementInterpretation.LoudnessHelp,
+                    "Razpon glasnosti (LRA)" => MeasurementInterpretation.LraHelp,
+                    "Dinamični razpon (DR)" => MeasurementInterpretation.DrHelp,
                     _ => ""
                 };
                 return context.Length == 0 || context == Rating.Detail ? Rating.Detail : $"{Rating.Detail} {context}";
@@ -1540,7 +1540,7 @@ public partial class AudioAnalysisWindow
         if (_playback.Resume()) return;
         var channel = SpectrumChannel.SelectedIndex - 1;
         int? selected = channel < 0 ? null : channel;
-        var label = selected is null ? "Stereo predogled (mešanica FFmpeg)"
+        var label = selected is null ? AudioPreviewPlayer.Stereo
             : AudioPreviewPlayer.DescribeChannel(SpectrumChannel.SelectedItem?.ToString() ?? "");
         await _playback.PlayAsync(AudioPreviewPlayer.Original(_ffmpeg,
             new AudioSource(file, track), start, end, selected, label: "izvirnik · " + label),

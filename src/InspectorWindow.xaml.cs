@@ -785,7 +785,7 @@ public partial class InspectorWindow : Window
         var pattern = hit.Reference;
         // Without a known pattern length the length of the hit is used.
         var duration = pattern.Track.DurationSeconds ?? hit.End - hit.Start;
-        await _playback.PlayAsync(AudioPreviewPlayer.Original(_ffmpeg, pattern, 0, duration, default(int?), "referenčni vzorec " + Path.GetFileName(pattern.Path) + " · Stereo predogled (mešanica FFmpeg)"));
+        await _playback.PlayAsync(AudioPreviewPlayer.Original(_ffmpeg, pattern, 0, duration, default(int?), "referenčni vzorec " + Path.GetFileName(pattern.Path) + " · " + AudioPreviewPlayer.Stereo));
     }
     private async void Restore_Click(object sender, RoutedEventArgs e)
     {

@@ -95,7 +95,7 @@ internal static partial class Ac3SurroundConversion
             // Rounds up to whole hundredths so the "0.00" volume argument never applies less
             // attenuation than was computed.
             attenuation = Math.Ceiling(attenuation * 100) / 100;
-            var reason = attenuation >= 3
+            var reason = attenuation >= ConversionResult.LargeAttenuationDb
                 ? $"Večje znižanje za {attenuation:0.00} dB velja za celotno sled. Tudi kratek vrh lahko zahteva tak poseg."
                 : $"Znižanje za {attenuation:0.00} dB velja enako za vse kanale.";
             progress.Report(new TaskStatus(

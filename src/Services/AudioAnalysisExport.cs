@@ -14,7 +14,6 @@ internal static class AudioAnalysisExport {
     internal const string RmsMethod = "Min./maks. RMS sta iz nepokritih blokov po 50 ms, vključno z zadnjim krajšim blokom. Skupni RMS je iz vseh vzorcev. DC je predznačeno povprečje v % polne skale.";
     internal const string DrMethod = "Ocena DR uporablja polne 3-sekundne bloke, najglasnejših 20 % RMS in drugi najvišji blokovni vrh. Skupna ocena je povprečje razpoložljivih kanalov. Ujemanje s foobar2000 ni potrjeno.";
     internal const string LoudnessMethod = "EBU R128 v FFmpeg. Maksimuma uporabljata polna okna 400 ms in 3 s, vzorčena vsakih 100 ms. Meritve veljajo za prikazani obseg analize.";
-    private const string RatingLegend = "Nizko: nizka izmerjena vrednost. Ustrezno: ustreza navedenemu merilu. Za pregled: smiselno je poslušanje. Problem: potrjena tehnična nepravilnost. Informativno: vrednost je odvisna od konteksta ali ni na voljo.";
     /// <summary>
     /// Null becomes an em dash and negative infinity becomes "−∞"; other values keep two decimals
     /// in the current culture, so a comma may be the decimal separator, e.g. -0.5 can appear as
@@ -38,7 +37,7 @@ internal static class AudioAnalysisExport {
         // Technical text is blanked.
         string text = Path.GetExtension(path).ToLowerInvariant() switch {
             ".json" => JsonSerializer.Serialize(new { input = Path.GetFullPath(input), index = track.Index, codec = track.Codec, profile = track.Profile, selection = selection is null ? null : new { start = selection.Value.Start, end = selection.Value.End }, scope = report?.Scope, report = report is null || includeTechnical ? report : report with { Warnings = (report.Notices ?? Array.Empty<AudioNotice>()).Where(n => n.Level != AudioNoticeLevel.Information).Select(n => n.Message).Distinct().ToArray(), Notices = report.Notices?.Select(n => n with { Detail = null }).ToArray() }, trueHd = includeTechnical ? trueHd : trueHd is null ? null : trueHd with { Technical = "" }, methods = new { peak = PeakMethod, rms = RmsMethod, loudness = LoudnessMethod, dr = DrMethod }, interpretation = report is null ? null : new {
-                profile = MeasurementInterpretation.Name(profile), limitations = RatingLegend, appliedRules = MeasurementInterpretation.AppliedRules(thresholds), thresholds, help = MeasurementInterpretation.Help,
+                profile = MeasurementInterpretation.Name(profile), limitations = MeasurementInterpretation.Legend, appliedRules = MeasurementInterpretation.AppliedRules(thresholds), thresholds, help = MeasurementInterpretation.Help,
                 programmeLoudness = MeasurementInterpretation.Programme(report, profile), programmeMetrics = MeasurementInterpretation.ProgrammeMetrics(report, profile), summary = MeasurementInterpretation.Summary(report, profile, thresholds),
                 channels = report.Channels.Select(channel => new { channel = channel.Channel, rating = MeasurementInterpretation.Channel(channel, profile, MeasurementInterpretation.Stereo(report), thresholds), metrics = MeasurementInterpretation.ChannelMetrics(channel, profile, MeasurementInterpretation.Stereo(report), thresholds) }) } }, JsonOptions),
             ".txt" => ToText(input, track, report, trueHd, selection, includeTechnical, profile, thresholds),
@@ -86,7 +85,7 @@ internal static class AudioAnalysisExport {
             if (report.Mode != AudioAnalysisMode.Quick) text.AppendLine().AppendLine(PeakMethod).AppendLine(RmsMethod).AppendLine(LoudnessMethod).AppendLine(DrMethod);
             var programme = MeasurementInterpretation.Programme(report, profile);
             text.AppendLine().AppendLine("INTERPRETACIJA · " + MeasurementInterpretation.Name(profile))
-                .AppendLine(RatingLegend).AppendLine(MeasurementInterpretation.AppliedRules(thresholds)).AppendLine(MeasurementInterpretation.Summary(report, profile, thresholds).Detail)
+                .AppendLine(MeasurementInterpretation.Legend).AppendLine(MeasurementInterpretation.AppliedRules(thresholds)).AppendLine(MeasurementInterpretation.Summary(report, profile, thresholds).Detail)
                 .AppendLine($"Glasnost programa · {programme.Label} · {programme.Detail}");
             foreach (var metric in MeasurementInterpretation.ProgrammeMetrics(report, profile)) text.AppendLine($"{metric.Metric} · {metric.Value} · {metric.Rating.Label} · {metric.Rating.Detail}");
             // Stereo is worked out once and used for every channel's rating and metrics.

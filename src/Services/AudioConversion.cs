@@ -113,7 +113,7 @@ public static class AudioConversion
             phase.Restart();
             // The probe runs on the temporary file, so a failed check throws and the finally block
             // deletes it without touching the output.
-            await MediaProbe.VerifyAsync(ffprobe, temporary, job.Track, job.Copy, job.Channels.Count, job.BitrateKbps, expectedDuration, token, protectedSurround ? "5.1(side)" : null);
+            await MediaProbe.VerifyAsync(ffprobe, temporary, job.Track, job.Copy, job.Channels.Count, job.BitrateKbps, expectedDuration, token, protectedSurround ? Ac3SurroundConversion.OutputLayout : null);
             progress.Report(new TaskStatus(0.99, "Preverjanje rezultata", $"Čas · Končni FFprobe: {phase.Elapsed.TotalSeconds:0.000} s.", ProgressPhase.Verification, total.Elapsed));
             if (!job.Copy)
             {

@@ -134,7 +134,7 @@ internal static class AudioInspector
                         FindingSeverity.Review, $"Prvi zaznani blok: {state.Overs} vzorcev nad 0 dBFS, vrh {20d * Math.Log10(state.Peak):F2} dBFS.");
                 else if (state.Near >= 2)
                     AddFinding(ch, start, end, "Možen clipping", "Več vzorcev blizu polne skale.", "Močan znak",
-                        FindingSeverity.Review, $"Prvi zaznani blok: {state.Near} vzorcev. Prag je vsaj 2 vzorca z |x| ≥ {0.999969482421875:F6}.");
+                        FindingSeverity.Review, $"Prvi zaznani blok: {state.Near} vzorcev. Prag je vsaj 2 vzorca z |x| ≥ {WaveformAccumulator.NearFullScale:F6}.");
 
                 // A click needs a sample-to-sample jump above both 0.28 and nine times the block
                 // RMS, on a block with some level, and is not reported where near-full-scale
@@ -273,7 +273,7 @@ internal static class AudioInspector
             // counts as positive, and _previous carries across blocks.
             if (value < 0 != _previous < 0) Crossings++;
             if (magnitude > 1) Overs++;
-            else if (magnitude >= 0.999969482421875) Near++;
+            else if (magnitude >= WaveformAccumulator.NearFullScale) Near++;
             _previous = value;
         }
 

@@ -54,7 +54,7 @@ internal static class MeasurementInterpretation
             new("Maks. RMS", Number(channel.MaximumRmsDbfs, "dBFS"), Info(RmsHelp)),
             new("Min. RMS", Number(channel.MinimumRmsDbfs, "dBFS"), Info(RmsHelp)),
             new("Skupni RMS", Number(channel.OverallRmsDbfs, "dBFS"), channel.OverallRmsDbfs <= thresholds.LowRms ? new MeasurementRating(MeasurementStatus.Low, $"Pri ali pod informativnim pragom {thresholds.LowRms:0.##} dBFS. {lowContext}") : Info($"Nad informativnim pragom {thresholds.LowRms:0.##} dBFS. {lowContext}")),
-            new("Možen clipping", channel.PossibleClippedSamples.ToString("N0"), channel.PossibleClippedSamples > 0 ? new MeasurementRating(MeasurementStatus.Review, $"Zaznani vzorci pri |x| ≥ {0.999969482421875:F6}. Poslušaj odsek za presojo slišnosti.") : new(MeasurementStatus.Suitable, "Ni zaznanih vzorcev blizu polne skale.")),
+            new("Možen clipping", channel.PossibleClippedSamples.ToString("N0"), channel.PossibleClippedSamples > 0 ? new MeasurementRating(MeasurementStatus.Review, $"Zaznani vzorci pri |x| ≥ {WaveformAccumulator.NearFullScale:F6}. Poslušaj odsek za presojo slišnosti.") : new(MeasurementStatus.Suitable, "Ni zaznanih vzorcev blizu polne skale.")),
             new("Vzorci nad 0 dBFS", channel.AboveFullScaleSamples.ToString("N0"), channel.AboveFullScaleSamples > 0 ? new MeasurementRating(MeasurementStatus.Problem, "Najdeni so dekodirani vzorci z |x| > 1. Poslušaj odsek s prekoračitvijo.") : new(MeasurementStatus.Suitable, "Ni dekodiranih vzorcev z |x| > 1.")),
             new("DC odmik", Number(dcPercent, "%"), Math.Abs(dcPercent) >= thresholds.DcPercent ? new MeasurementRating(MeasurementStatus.Review, $"Absolutni odmik dosega prag {thresholds.DcPercent:0.##} %. Preveri izvor signala in valovno obliko.") : new(MeasurementStatus.Suitable, $"Absolutni odmik je pod pragom {thresholds.DcPercent:0.##} % polne skale.")),
             new(DrName, Number(channel.DynamicRangeDb, "dB"), Info(DrHelp))
@@ -134,7 +134,7 @@ internal static class MeasurementInterpretation
         if (report.Loudness.IntegratedLufs is not { } loudness || !double.IsFinite(loudness)) return new(MeasurementStatus.Unrated, "Za primerjavo s ciljem TV Optime je potrebna merljiva integrirana stereo glasnost.");
         // The target is read from TvOptions instead of being written here. The ±0.5 LU window and
         // the message texts still say −20, so they have to be changed along with that target.
-        double target = new TvOptions(320, -20, true, false).TargetLufs;
+        double target = new TvOptions().TargetLufs;
         // The window is inclusive. −20.5 and −19.5 are Suitable, −20.6 is Low and −19.4 is Review.
         if (loudness < target - .5) return new(MeasurementStatus.Low, "Integrirana stereo glasnost je pod ciljem TV Optime −20 LUFS (±0,5 LU).");
         if (loudness > target + .5) return new(MeasurementStatus.Review, "Integrirana stereo glasnost je nad ciljem TV Optime −20 LUFS (±0,5 LU).");

@@ -205,7 +205,7 @@ internal static class TvOptima
         if (scope.Mode == AudioAnalysisMode.Segment && scope.EndSeconds is { } previewEnd && previewEnd - scope.StartSeconds > 45.001)
             throw new ArgumentException("Predogled je omejen na 45 sekund.");
         string firstAc3 = before + ".ac3", firstMatched = before + ".matched.wav", secondMatched = after + ".matched.wav";
-        const double decoderDelay = 256.0 / 48000;
+        const double decoderDelay = Ac3DelaySamples / 48000.0;
         try
         {
             var first = await ExportAsync(ffmpeg, ffprobe, source, scope, options, firstAc3, progress, token).ConfigureAwait(false);

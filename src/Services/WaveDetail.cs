@@ -16,8 +16,8 @@ internal static class WaveDetail
         var range = new AudioAnalysisScope(AudioAnalysisMode.Segment, start, end).Bounds(rate);
         // The envelope holds 16,384 buckets; a 40,000-frame range needs three frames per bucket,
         // and an empty range still gets one.
-        var framesPerBucket = Math.Max(1, (int)Math.Ceiling((range.End!.Value - range.Start) / 16_384d));
-        var envelope = new WaveEnvelope(channels, 16_384, framesPerBucket);
+        var framesPerBucket = Math.Max(1, (int)Math.Ceiling((range.End!.Value - range.Start) / (double)WaveEnvelope.Capacity));
+        var envelope = new WaveEnvelope(channels, WaveEnvelope.Capacity, framesPerBucket);
         var arguments = InspectorMedia.Input(source);
         arguments.AddRange(new[] { "-filter_complex", AudioAnalysisService.SampleGraph(source.Track.Index, range) + "[out]", "-map", "[out]", "-t", InspectorMedia.Number((range.End.Value - range.Start) / (double)rate), "-c:a", "pcm_f32le", "-f", "f32le", "pipe:1" });
 

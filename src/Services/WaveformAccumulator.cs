@@ -29,7 +29,7 @@ internal sealed class WaveformAccumulator
         // and checked stops the frame count from overflowing.
         _channels = channels; _rmsLength = Math.Max(1, sampleRate / 20); _drLength = checked(3 * sampleRate);
         _states = Enumerable.Range(0, _channels).Select(_ => new ChannelState()).ToArray();
-        Waveform = new WaveEnvelope(_channels, 16_384, 256);
+        Waveform = new WaveEnvelope(_channels, WaveEnvelope.Capacity, 256);
     }
 
     internal WaveEnvelope Waveform { get; }
