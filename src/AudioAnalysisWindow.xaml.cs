@@ -1210,7 +1210,7 @@ public partial class AudioAnalysisWindow
         }
         // After a full analysis, the measured duration wins over the container duration.
         var duration = _result?.Report is { Mode: AudioAnalysisMode.Full } result
-            ? (double?)result.DurationSeconds : Track?.DurationSeconds;
+            ? result.DurationSeconds : Track?.DurationSeconds;
         if (duration is { } sourceDuration && end > sourceDuration + .0005)
         {
             SetStatus($"Konec odseka presega trajanje sledi {AudioAnalysisTime.Format(sourceDuration, true)}.", true);

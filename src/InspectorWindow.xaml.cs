@@ -25,7 +25,7 @@ public partial class InspectorWindow : Window
         public string Kind => FindingPresentation.Name(Finding.Kind);
         public string Evidence => FindingPresentation.Explanation(Finding);
         public string Confidence => Finding.Confidence;
-        public string Severity => Finding.Severity switch { FindingSeverity.High => "Visoka", FindingSeverity.Low => "Nizka", _ => "Za pregled" };
+        public string Severity => Finding.SeverityLabel;
         public string Review => Confirmed ? "Potrjeno" : "Za pregled";
     }
     private enum HitState { Pending, Confirmed, Rejected }
@@ -161,9 +161,8 @@ public partial class InspectorWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         await RunAsync("Berem zvočne sledi …", async token =>
         {
-            var path = dialog.FileName;
             var probe = await MediaProbe.ReadAsync(_ffprobe, dialog.FileName, token);
-            SetSource(path, probe, null);
+            SetSource(dialog.FileName, probe, null);
         }, timed: false);
     }
     private void SetSource(string path, ProbeResult probe, int? index)

@@ -64,8 +64,8 @@ public partial class TvOptimaWindow
         var dialog = new OpenFileDialog { Title = "Izberi zvočni vir za TV Optimo", CheckFileExists = true };
         if (dialog.ShowDialog(this) == true) await WorkAsync("Berem zvočne sledi …", async token =>
         {
-            var path = dialog.FileName; var probe = await MediaProbe.ReadAsync(_ffprobe, dialog.FileName, token);
-            SetSource(path, probe);
+            var probe = await MediaProbe.ReadAsync(_ffprobe, dialog.FileName, token);
+            SetSource(dialog.FileName, probe);
         });
     }
 

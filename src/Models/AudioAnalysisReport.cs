@@ -29,7 +29,7 @@ internal sealed record AudioAnalysisReport(
     public string Scope => Mode switch
     {
         AudioAnalysisMode.Quick => "Informativni predogled začetka sledi",
-        AudioAnalysisMode.Segment => $"Meritve izbranega časovnega odseka",
+        AudioAnalysisMode.Segment => "Meritve izbranega časovnega odseka",
         _ => "Meritve celotne izbrane sledi"
     };
 }

@@ -91,7 +91,7 @@ static class AudioAnalysisService
         }
         // Decoded labels are used only when the input layout was known and the output has exactly
         // the track's channel count.
-        string[]? OutputLayoutNames() => Names(log.OutputLayout ?? "", layouts) is { } names && knownLayout && (names?.Length == track.Channels) ? names : null;
+        string[]? OutputLayoutNames() => Names(log.OutputLayout ?? "", layouts) is { } names && knownLayout && names.Length == track.Channels ? names : null;
         string[] Fallback() => [.. Enumerable.Range(1, track.Channels).Select(ch => $"Kanal {ch}")];
         try
         {

@@ -40,8 +40,8 @@ internal static class AudioCorrection
             {
                 progress?.Report("Pripravljam in merim izbrane korekcije …");
                 await RenderAsync(ffmpeg, input, filters, work, token).ConfigureAwait(false);
-                var path = work; var track = await ProbeAsync(ffprobe, work, token).ConfigureAwait(false);
-                input = new(path, track); analysis = await MeasureAsync(ffmpeg, input, token).ConfigureAwait(false);
+                var track = await ProbeAsync(ffprobe, work, token).ConfigureAwait(false);
+                input = new(work, track); analysis = await MeasureAsync(ffmpeg, input, token).ConfigureAwait(false);
                 VerifyStructure(before, analysis);
             }
             double desired = options.Gain;
@@ -108,11 +108,9 @@ internal static class AudioCorrection
                             gain = safe; continue;
                         }
                     }
-                    string key2 = key;
                     // The source is keyed again just before success, so a file changed during
                     // rendering is rejected instead of being paired with a stale result.
-                    key = await SourceKeyAsync(ffmpeg, source, token).ConfigureAwait(false);
-                    if (key2 != key) throw new IOException("Izvorna datoteka se je med pripravo spremenila.");
+                    if (key != await SourceKeyAsync(ffmpeg, source, token).ConfigureAwait(false)) throw new IOException("Izvorna datoteka se je med pripravo spremenila.");
                     completed = true;
                     // The reported gain is the sum of both volume stages, the limiter's own
                     // reduction not included.
@@ -138,8 +136,7 @@ internal static class AudioCorrection
         // The slice must fit within the track and last at most 20 s, allowing 1 ms of rounding.
         if (end <= start || start < 0 || end > prepared.Before.DurationSeconds || end - start > 20.001)
             throw new ArgumentException("Predogled mora zajeti od 0 do 20 s znotraj sledi.");
-        string key = prepared.SourceKey;
-        if (key != await SourceKeyAsync(ffmpeg, prepared.Source, token).ConfigureAwait(false))
+        if (prepared.SourceKey != await SourceKeyAsync(ffmpeg, prepared.Source, token).ConfigureAwait(false))
             throw new IOException("Izvorna datoteka se je spremenila. Znova pripravi korekcijo.");
         string original = Temporary(), corrected = Temporary(), originalLevel = Temporary(), correctedLevel = Temporary(),
             originalMatched = Temporary(), correctedMatched = Temporary(); bool completed = false, matched = false;
@@ -151,7 +148,7 @@ internal static class AudioCorrection
             {
                 var arguments = InspectorMedia.Input(source);
                 arguments.AddRange(["-filter_complex", $"{InspectorMedia.PreviewGraph(source, range)}[out]", "-map", "[out]",
-                    "-t", N((double)(range.Item2!.Value - range.Item1) / prepared.Before.SampleRate),
+                    "-t", N((double)(range.End!.Value - range.Start) / prepared.Before.SampleRate),
                     "-c:a", "pcm_f32le", "-f", "wav", file]);
                 return InspectorMedia.RunAsync(ffmpeg, arguments, token);
             }
@@ -169,7 +166,7 @@ internal static class AudioCorrection
             VerifyStructure(analyzedOriginal, analyzedCorrected);
             // The clip length in frames must equal the requested range exactly, so the two clips
             // line up sample for sample.
-            if (analyzedOriginal.Frames != range.Item2 - range.Item1)
+            if (analyzedOriginal.Frames != range.End - range.Start)
                 throw new InvalidDataException("Predogled ni vzorčno poravnan z izbranim odsekom.");
             // Both clips get the same cut, enough to put the louder true peak at least 1 dB below
             // full scale before 16-bit storage.
@@ -191,8 +188,7 @@ internal static class AudioCorrection
                 await Level(correctedSource, correctedMatched, correctedGain - matchedHeadroom).ConfigureAwait(false);
                 matched = true;
             }
-            key = prepared.SourceKey;
-            if (key != await SourceKeyAsync(ffmpeg, prepared.Source, token).ConfigureAwait(false))
+            if (prepared.SourceKey != await SourceKeyAsync(ffmpeg, prepared.Source, token).ConfigureAwait(false))
                 throw new IOException("Izvorna datoteka se je med pripravo predogleda spremenila.");
             completed = true;
             return new(originalLevel, correctedLevel, matched ? originalMatched : null, matched ? correctedMatched : null, start, end, headroom);
@@ -231,8 +227,7 @@ internal static class AudioCorrection
             // and stay within the ceiling.
             if (!report.Channels.SequenceEqual(prepared.After.Channels) || report.Loudness != prepared.After.Loudness ||
                 Peak(report) > prepared.Options.Ceiling) throw new InvalidDataException("Ponovne meritve izvoza se ne ujemajo s preverjenim kandidatom.");
-            string key = prepared.SourceKey; string after = await SourceKeyAsync(ffmpeg, prepared.Source, token).ConfigureAwait(false);
-            if (key != after) throw new IOException("Izvorna datoteka se je spremenila. Znova pripravi korekcijo.");
+            if (prepared.SourceKey != await SourceKeyAsync(ffmpeg, prepared.Source, token).ConfigureAwait(false)) throw new IOException("Izvorna datoteka se je spremenila. Znova pripravi korekcijo.");
             token.ThrowIfCancellationRequested();
             // The move comes last, after the source check and cancellation, so the target appears
             // only as a finished verified file.

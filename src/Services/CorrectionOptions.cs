@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using NAudio.Wave;
-
 namespace FpsAudioDemux.Services;
 
 /// <summary>

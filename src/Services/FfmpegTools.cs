@@ -49,7 +49,7 @@ public sealed class FfmpegTools
         }
     }
 
-    private static bool IsSameBuild(string? local, string remote)
+    internal static bool IsSameBuild(string? local, string remote)
     {
         return string.Equals(local, remote + "-essentials_build-www.gyan.dev", StringComparison.OrdinalIgnoreCase);
     }
@@ -246,9 +246,4 @@ public sealed class FfmpegTools
 
     public async Task<(string? Ffmpeg, string? Ffprobe)> LocalVersionsAsync(CancellationToken token = default)
         => (await VersionAsync(Ffmpeg, "ffmpeg", token), await VersionAsync(Ffprobe, "ffprobe", token));
-
-    public static bool SameBuild(string? local, string remote)
-    {
-        return IsSameBuild(local, remote);
-    }
 }

@@ -281,7 +281,7 @@ internal static class TvOptima
             CultureInfo.InvariantCulture, out var value) && double.IsFinite(value) ? value : null;
     }
 
-    private static async Task<(int Code, string Output, double DecodedSeconds)> RunAsync(string ffmpeg, List<String> args, IProgress<TvProgress>? progress,
+    private static async Task<(int Code, string Output, double DecodedSeconds)> RunAsync(string ffmpeg, List<string> args, IProgress<TvProgress>? progress,
         string stage, double? total, CancellationToken token, bool measuring = false)
     {
         token.ThrowIfCancellationRequested(); progress?.Report(new TvProgress(stage, 0, null, false, measuring));

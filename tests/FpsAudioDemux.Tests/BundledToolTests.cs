@@ -74,7 +74,7 @@ public sealed class BundledToolTests : IDisposable
 
             await tools.UpdateAsync(remote, quiet, CancellationToken.None, http);
             var (ffmpeg, ffprobe) = await tools.LocalVersionsAsync();
-            Assert.True(FfmpegTools.SameBuild(ffmpeg, remote.Version) && FfmpegTools.SameBuild(ffprobe, remote.Version));
+            Assert.True(FfmpegTools.IsSameBuild(ffmpeg, remote.Version) && FfmpegTools.IsSameBuild(ffprobe, remote.Version));
             // The installed tools do the work: they probe a real file.
             var file = _media.Make("tone.wav", "-f", "lavfi", "-i", "sine=duration=1");
             Assert.Single((await MediaProbe.ReadAsync(tools.Ffprobe, file)).Tracks);
