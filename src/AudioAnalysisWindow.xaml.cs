@@ -1171,9 +1171,9 @@ public partial class AudioAnalysisWindow
         if (visibleDetail) WaveInfo.Text += " · podroben prikaz";
         if (_waveDetailError is not null) WaveInfo.Text += " · " + _waveDetailError;
         if (_plot.SelectedRange is var (selectedStart, selectedEnd))
-            WaveInfo.Text += $" · izbor {WaveformView.FormatTime(selectedStart, true)}–{WaveformView.FormatTime(selectedEnd, true)}";
+            WaveInfo.Text += $" · izbor {AudioAnalysisTime.Format(selectedStart, true)}–{AudioAnalysisTime.Format(selectedEnd, true)}";
         else if (_plot.CursorSeconds is { } cursor)
-            WaveInfo.Text += $" · položaj {WaveformView.FormatTime(cursor, true)}";
+            WaveInfo.Text += $" · položaj {AudioAnalysisTime.Format(cursor, true)}";
     }
 
     private void Mark_Click(object sender, RoutedEventArgs e) => ApplySelection();

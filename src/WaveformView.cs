@@ -136,7 +136,7 @@ internal sealed class WaveformView : FrameworkElement
         var step = NiceStep(_length / 6); var seconds = Math.Ceiling(_start / step) * step;
         // Sub-second steps switch the labels to fractional time so neighbouring ticks do not show
         // the same text.
-        while (seconds <= _start + _length) { var x = LabelWidth + (seconds - _start) / _length * plotWidth; dc.DrawLine(GridPen, new(x, AxisHeight), new(x, ActualHeight)); DrawText(dc, FormatTime(seconds, step < 1), x + 4, 5); seconds += step; }
+        while (seconds <= _start + _length) { var x = LabelWidth + (seconds - _start) / _length * plotWidth; dc.DrawLine(GridPen, new(x, AxisHeight), new(x, ActualHeight)); DrawText(dc, AudioAnalysisTime.Format(seconds, step < 1), x + 4, 5); seconds += step; }
         if (SelectedRange is (var a, var b)) { var l = LabelWidth + Math.Clamp((a - _start) / _length, 0, 1) * plotWidth; var r = LabelWidth + Math.Clamp((b - _start) / _length, 0, 1) * plotWidth; if (r > l) dc.DrawRectangle(Selection, null, new(l, AxisHeight, r - l, ActualHeight - AxisHeight)); }
         foreach (var marker in _markers)
         {
@@ -195,7 +195,6 @@ internal sealed class WaveformView : FrameworkElement
     /// </summary>
     private double TimeAt(double x) => _start + Math.Clamp((x - LabelWidth) / Math.Max(1, ActualWidth - LabelWidth), 0, 1) * _length;
 
-    internal static string FormatTime(double seconds, bool fraction = false) => AudioAnalysisTime.Format(seconds, fraction);
     private static double NiceStep(double length)
     { var magnitude = Math.Pow(10, Math.Floor(Math.Log10(length))); var f = length / magnitude; return magnitude * (f <= 1 ? 1 : f <= 2 ? 2 : f <= 5 ? 5 : 10); }
     /// <summary>

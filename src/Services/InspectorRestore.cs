@@ -139,9 +139,9 @@ internal static class InspectorRestore
         {
             RestoreAction.Replace => $"Vsi kanali · raven {plan.GainDb:+0.##;-0.##;0} dB · prehod {plan.FadeSeconds * 1000:0.##} ms",
             RestoreAction.RearReplacement => string.Join(", ",
-                new[] { ("FL", plan.LeftRear), ("FR", plan.RightRear) }
-                    .Where(pair => pair.Item2 is not null)
-                    .Select(pair => $"{pair.Item1} ← {labels[pair.Item2!.Value]}")) +
+                new (string Target, int? Source)[] { ("FL", plan.LeftRear), ("FR", plan.RightRear) }
+                    .Where(pair => pair.Source is not null)
+                    .Select(pair => $"{pair.Target} ← {labels[pair.Source!.Value]}")) +
                     $" · raven {plan.GainDb:+0.##;-0.##;0} dB · prehod {plan.FadeSeconds * 1000:0.##} ms",
             _ => string.Join(", ", SelectedChannels(plan, labels.Length).Select(index => labels[index]))
         };
