@@ -1,6 +1,6 @@
 namespace FpsAudioDemux.Models;
 
-/// <summary>Obsežnost analize zvoka in njen razpon v virniku.</summary>
+/// <summary>Obsežnost analize zvoka in njen razpon v izvirniku.</summary>
 internal readonly record struct AudioAnalysisScope(AudioAnalysisMode Mode, double StartSeconds = 0.0, double? EndSeconds = null)
 {
     internal const int QuickSeconds = 24;
